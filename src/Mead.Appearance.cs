@@ -1,0 +1,38 @@
+using HarmonyLib;
+using UnityEngine;
+
+namespace Cylavia.MeadMakeover
+{
+    internal static class AppearanceHash
+    {
+        /// <summary>Deterministic string hash, identical on every client and every run.</summary>
+        public static int Of(string s)
+        {
+            // Two interleaved djb2-style accumulators, one over even characters and one over odd,
+            // stop at the end or at a NUL, then mix as num + num2 * 1566083941 with int
+            // wraparound. The result depends only on the characters, so it matches on every client
+            // and every run, unlike string.GetHashCode.
+            int num = 5381;
+            int num2 = num;
+            for (int i = 0; i < s.Length && s[i] != '\0'; i += 2)
+            {
+                num = (num << 5) + num ^ s[i];
+                if (i == s.Length - 1 || s[i + 1] == '\0')
+                {
+                    break;
+                }
+                num2 = (num2 << 5) + num2 ^ s[i + 1];
+            }
+            return num + num2 * 1566083941;
+        }
+
+        /// <summary>
+        /// These keys are worked out once at type load; changing a string changes the key, and
+        /// earlier data stored under the old one is no longer found.
+        /// </summary>
+        public static readonly int Body = Of("cylavia.body");
+        public static readonly int Eyes = Of("cylavia.eyes");
+        public static readonly int Tattoo = Of("cylavia.tattoo");
+        public static readonly int Shape = Of("cylavia.shape");
+    }
+}

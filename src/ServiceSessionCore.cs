@@ -1,0 +1,30 @@
+namespace Cylavia.MeadMakeover;
+
+public interface IServiceAuthorizer
+{
+    string Name { get; }
+    AuthResult Authorize(ServiceRequest request, long nowMs);
+}
+
+/// <summary>
+/// Each flag is decided separately, so visuals can run without showing UI or publishing.
+/// </summary>
+public struct RoleDecision
+{
+    public bool RunVisuals;
+    public bool ShowUi;
+    public bool PublishZdo;
+    public string Reason;
+}
+
+/// <summary>
+/// Absent means no stored value, which is distinct from Malformed data.
+/// </summary>
+public enum CodecStatus
+{
+    Absent,
+    Ok,
+    UnknownVersion,
+    Malformed,
+    OutOfRange
+}
