@@ -30,7 +30,7 @@ namespace Cylavia.MeadMakeover
         /// This must match Defs.Length and the BodySlot values 0..11, because both arrays are
         /// indexed by (int)slot.
         /// </summary>
-        public const int Count = 12;
+        public const int SlotCount = 12;
 
         public static int MinPercent(BodySlot s) { return Defs[(int)s].MinPercent; }
         public static int MaxPercent(BodySlot s) { return Defs[(int)s].MaxPercent; }
@@ -89,7 +89,7 @@ namespace Cylavia.MeadMakeover
         /// <summary>
         /// Indexed by (int)BodySlot; the copy in With keeps instances unchanged once built.
         /// </summary>
-        private readonly bool[] _on = new bool[BodyLimits.Count];
+        private readonly bool[] _on = new bool[BodyLimits.SlotCount];
 
         public BodyExposure()
         {

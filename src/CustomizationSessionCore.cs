@@ -5,7 +5,8 @@ namespace Cylavia.MeadMakeover;
 public enum CustomizationMode
 {
     Creator,
-    Service
+    Service,
+    UnlimitedBarber
 }
 
 /// <summary>

@@ -532,7 +532,7 @@ namespace Cylavia.MeadMakeover
 
             // ---- Footer: fixed four-way row outside the scroll area, slot-based like every row.
             var footer = AddRow(46f);
-            var footNames = new[] { "Reset", "Revert", "Cancel", _draft.Mode == DraftMode.CreationDialog ? "Done" : "Apply" };
+            var footNames = new[] { "Reset", "Revert", "Cancel", _draft.Mode == CustomizationMode.Creator ? "Done" : "Apply" };
             var footFns = new Action[]
             {
                 () => { _draft.ResetBody(); _draft.ResetEyes(); _draft.SetTattoo(TattooChoice.None); _draft.ResetShape(); },

@@ -362,9 +362,9 @@ namespace Cylavia.MeadMakeover
                 if (GUILayout.Button("Style: " + MeadMakeoverPlugin.Cfg.ShapeStyleSetting.Value + "  (click: A/B)"))
                 {
                     var cfgref = MeadMakeoverPlugin.Cfg.ShapeStyleSetting;
-                    // Toggles between the two styles; any value other than BelowWaist switches to
-                    // BelowWaist.
-                    cfgref.Value = cfgref.Value == ShapeStyle.BelowWaist ? ShapeStyle.Regional : ShapeStyle.BelowWaist;
+                    // Toggles between the two styles; any value other than Simple switches to
+                    // Simple.
+                    cfgref.Value = cfgref.Value == ShapeStyle.Simple ? ShapeStyle.Refined : ShapeStyle.Simple;
                     Status("Breast/Butt style: " + cfgref.Value);
                 }
                 GUILayout.EndHorizontal();

@@ -224,6 +224,18 @@ namespace Cylavia.MeadMakeover
             return Recommended;
         }
 
+        /// <summary>
+        /// As above, with the value the server sent over its rpc: that answer wins over the world
+        /// key, which a 1.0.0 server writes and which may be stale or blocked.
+        /// </summary>
+        public static RangePolicy Resolve(bool inWorld, bool isServer, string sentValue, string keyValue,
+            RangePolicy local, out string source)
+        {
+            RangePolicy p;
+            if (inWorld && !isServer && TryDecode(sentValue, out p)) { source = "sent by the server"; return p; }
+            return Resolve(inWorld, isServer, keyValue, local, out source);
+        }
+
         // ---------------------------------------------------------------- sync freshness
 
         /// <summary>

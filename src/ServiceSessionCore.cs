@@ -1,11 +1,5 @@
 namespace Cylavia.MeadMakeover;
 
-public interface IServiceAuthorizer
-{
-    string Name { get; }
-    AuthResult Authorize(ServiceRequest request, long nowMs);
-}
-
 /// <summary>
 /// Each flag is decided separately, so visuals can run without showing UI or publishing.
 /// </summary>

@@ -59,8 +59,6 @@ namespace Cylavia.MeadMakeover
     ///   Ok         — ours and inside the active range
     ///   OutOfRange — ours, well-formed, but outside the active range
     /// </summary>
-    public enum CodecStatus { Ok, OutOfRange, Absent, Malformed, UnknownVersion }
-
     public static class ShapeCodec
     {
         public const string Prefix = "v1:";

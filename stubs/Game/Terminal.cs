@@ -1,0 +1,91 @@
+// Stand-in for the game's console (Terminal, its commands by name and their arguments); written for
+// this project. A typed line runs the command named by its first word.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Terminal : MonoBehaviour
+{
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    /// <summary>A typed line split into words, and the terminal it was typed into.</summary>
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public string FullLine;
+        public Terminal Context;
+
+        public ConsoleEventArgs(string line, Terminal context)
+        {
+            FullLine = line;
+            Context = context;
+            Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public int Length { get { return Args.Length; } }
+        public string this[int i] { get { return Args[i]; } }
+    }
+
+    /// <summary>A command; constructing one registers it under its name.</summary>
+    public class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        private readonly ConsoleEvent m_action;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
+        {
+            Command = command.ToLowerInvariant();
+            Description = description;
+            m_action = action;
+            commands[Command] = this;
+        }
+
+        public void RunAction(ConsoleEventArgs args) { m_action(args); }
+    }
+
+    // Commands outlive worlds, as the game's do.
+    public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    private static bool m_terminalInitialized;
+    private static Terminal m_instance;
+    public static Terminal instance { get { return m_instance; } }
+
+    private void Awake()
+    {
+        m_instance = this;
+        InitTerminal();
+    }
+
+    private void OnDestroy() { if (m_instance == this) m_instance = null; }
+
+    /// <summary>Registers the built-in commands, once.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void InitTerminal()
+    {
+        if (m_terminalInitialized) return;
+        m_terminalInitialized = true;
+        new ConsoleCommand("help", "Lists the commands", delegate(ConsoleEventArgs args)
+        {
+            var names = new List<string>(commands.Keys);
+            names.Sort(string.CompareOrdinal);
+            foreach (string n in names) args.Context.AddString(n + " - " + commands[n].Description);
+        });
+    }
+
+    /// <summary>Runs a typed line: the command named by its first word, else says it is unknown.</summary>
+    public void TryRunCommand(string text)
+    {
+        AddString("> " + text);
+        var args = new ConsoleEventArgs(text.Trim(), this);
+        if (args.Length == 0) return;
+        if (commands.TryGetValue(args[0].ToLowerInvariant(), out ConsoleCommand cmd)) cmd.RunAction(args);
+        else AddString("Unknown command: " + args[0]);
+    }
+
+    /// <summary>Prints a line on the console.</summary>
+    public void AddString(string text)
+    {
+        GameOutput.Print("[console] " + text);
+    }
+}
