@@ -212,6 +212,14 @@ namespace StandIn
                 world += " | new-character screen: " + (FejdStartup.instance.m_newCharacterPanel.activeInHierarchy ? "up" : "down");
             if (FejdStartup.m_createdProfile != null) world += " | created character waiting for a world";
             lines.Add(world);
+            PlayerProfile created = FejdStartup.m_createdProfile;
+            if (created != null)
+            {
+                var cd = new List<string>();
+                foreach (KeyValuePair<string, string> kv in created.m_customData) cd.Add(kv.Key + "=" + kv.Value);
+                cd.Sort(string.CompareOrdinal);
+                lines.Add("created character: model " + created.m_model + "; custom data: " + (cd.Count == 0 ? "(none)" : string.Join("; ", cd)));
+            }
 
             Player local = Player.m_localPlayer;
             Player preview = FejdStartup.instance != null ? FejdStartup.instance.GetPreviewPlayer() : null;
