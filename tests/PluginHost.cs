@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Cylavia.MeadMakeover;
 using HarmonyLib;
 using StandIn;
@@ -53,7 +54,14 @@ namespace MeadMakeover.Tests
             PluginLoader.Quit();
             new Harmony(MeadMakeoverPlugin.PluginGuid).UnpatchAll(MeadMakeoverPlugin.PluginGuid);
             MeadMakeoverPlugin.Runtime = null;
+            // The used-grant ledger outlives a start, while the next start's authorizer numbers its grants from 1 again.
+            foreach (string f in new[] { "_consumed", "_order" })
+            {
+                object set = typeof(GrantLedger).GetField(f, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(MeadMakeoverPlugin.Ledger);
+                set.GetType().GetMethod("Clear").Invoke(set, null);
+            }
             Frames.Reset();
+            World.Output.Clear();
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
     }
