@@ -300,7 +300,6 @@ namespace Cylavia.MeadMakeover
             Registered.Clear();
             Subscribers.Clear();
             Requests.Reset(null);
-            KeyBackoff.Reset();
             _sent = null;
             _pushed = null;
         }

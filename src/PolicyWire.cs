@@ -113,11 +113,5 @@ namespace Cylavia.MeadMakeover
             Attempts++;
             return Step.Publish;
         }
-
-        /// <summary>Another world: its key is written afresh.</summary>
-        public void Reset()
-        {
-            _value = null;
-        }
     }
 }
