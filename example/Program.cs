@@ -73,6 +73,7 @@ internal static class Program
             case "dedicated": World.Dedicated(); break;
             case "other": World.Other(words[0], float.Parse(words[1], CultureInfo.InvariantCulture), Fields(words, 2)); break;
             case "equip": World.Equip(words[0], words[1]); break;
+            case "state": State(Fields(words, 0)); break;
             case "console": World.Console(rest); break;
             case "click":
                 // A uGUI button is pressed at once; anything else is looked for in the next OnGUI pass.
@@ -101,6 +102,24 @@ internal static class Program
             d[words[i].Substring(0, eq)] = words[i].Substring(eq + 1);
         }
         return d;
+    }
+
+    /// <summary>Sets the local player's movement state (its m_FIELD), as the game's movement code would.</summary>
+    private static void State(Dictionary<string, string> fields)
+    {
+        foreach (KeyValuePair<string, string> kv in fields)
+        {
+            FieldInfo f = typeof(Player).GetField("m_" + kv.Key);
+            if (f == null || Player.m_localPlayer == null)
+            {
+                Console.WriteLine("no local player or no such state: " + kv.Key);
+                continue;
+            }
+            string[] v = kv.Value.Split(',');
+            f.SetValue(Player.m_localPlayer, f.FieldType == typeof(Vector3)
+                ? new Vector3(float.Parse(v[0], CultureInfo.InvariantCulture), float.Parse(v[1], CultureInfo.InvariantCulture), float.Parse(v[2], CultureInfo.InvariantCulture))
+                : Convert.ChangeType(kv.Value, f.FieldType, CultureInfo.InvariantCulture));
+        }
     }
 
     private static void Show()

@@ -54,6 +54,7 @@ namespace MeadMakeover.Tests
             new Harmony(MeadMakeoverPlugin.PluginGuid).UnpatchAll(MeadMakeoverPlugin.PluginGuid);
             MeadMakeoverPlugin.Runtime = null;
             Frames.Reset();
+            ImGui.Clear();
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
     }

@@ -8,7 +8,8 @@ namespace StandIn
     public static class ImGui
     {
         /// <summary>Queues a click: the first GUILayout.Button whose text equals label (ignoring surrounding
-        /// spaces), or else starts with it, returns true once. Stays queued until such a button is drawn.</summary>
+        /// spaces), or else starts with it, returns true once; "LABEL#N" the Nth such button of a pass. Stays queued
+        /// until such a button is drawn.</summary>
         public static void Click(string label)
         {
             ImGuiPass.Enqueue(ImGuiPass.Kind.Click, label);

@@ -137,6 +137,9 @@ namespace UnityEngine
         {
             public Kind Kind;
             public string Text;
+            /// <summary>"LABEL#N": the Nth matching control of a pass takes it; Seen counts this pass's matches.</summary>
+            public int Nth = 1;
+            public int Seen;
         }
 
         private static readonly List<Pending> Queue = new List<Pending>();
@@ -154,6 +157,7 @@ namespace UnityEngine
             Groups.Clear();
             WindowDepth = 0;
             GUI.color = new Color(1f, 1f, 1f, 1f);
+            foreach (Pending p in Queue) p.Seen = 0;
         }
 
         internal static void End()
@@ -177,7 +181,15 @@ namespace UnityEngine
 
         internal static void Enqueue(Kind kind, string text)
         {
-            Queue.Add(new Pending { Kind = kind, Text = text ?? "" });
+            var p = new Pending { Kind = kind, Text = text ?? "" };
+            int hash = p.Text.LastIndexOf('#');
+            int nth;
+            if (kind != Kind.Type && hash >= 0 && int.TryParse(p.Text.Substring(hash + 1), NumberStyles.None, CultureInfo.InvariantCulture, out nth) && nth > 0)
+            {
+                p.Text = p.Text.Substring(0, hash);
+                p.Nth = nth;
+            }
+            Queue.Add(p);
         }
 
         internal static void RequireInPass()
@@ -227,7 +239,7 @@ namespace UnityEngine
                 string want = p.Text.Trim();
                 bool match = shown == want
                     || (shown.StartsWith(want, StringComparison.Ordinal) && !LastPassHasExact(kind, want));
-                if (!match) continue;
+                if (!match || ++p.Seen < p.Nth) continue;
                 Queue.RemoveAt(i);
                 return true;
             }
@@ -271,7 +283,7 @@ namespace UnityEngine
         private static string StripTint(string line)
         {
             int at = line.LastIndexOf(" {#", StringComparison.Ordinal);
-            return at >= 0 && line.EndsWith("}", StringComparison.Ordinal) && line.Length - at == 11 ? line.Substring(0, at) : line;
+            return at >= 0 && line.EndsWith("}", StringComparison.Ordinal) && line.Length - at == 10 ? line.Substring(0, at) : line;
         }
     }
 }
