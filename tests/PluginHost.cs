@@ -62,6 +62,7 @@ namespace MeadMakeover.Tests
             }
             Frames.Reset();
             World.Output.Clear();
+            ImGui.Clear();
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
     }
