@@ -177,8 +177,7 @@ namespace Cylavia.MeadMakeover
         /// radii alike.</summary>
         public static ShapeTuning For(int model, float breastDy = 0f, float buttDy = 0f, float radiusScale = 1f)
         {
-            // Only model 1 gets the male values; every other model number gets the female ones.
-            bool male = model == 1;
+            bool male = model == 0;
             ShapeTuning t = new ShapeTuning
             {
                 Breast = new ShapeZone
