@@ -305,6 +305,8 @@ namespace Cylavia.MeadMakeover
                 // Each restore is isolated so one failing driver does not stop the others from
                 // being restored.
                 try { d.Restore(); } catch { }
+                try { EyeTextures.Update(d, null, TattooChoice.None); } catch { }
+                try { BodyShape.Release(d); } catch { }
             }
         }
 
