@@ -10,14 +10,10 @@ namespace BepInEx.Configuration
     {
         protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription)
         {
-            ConfigFile = configFile ?? throw new ArgumentNullException(nameof(configFile));
-            Definition = definition ?? throw new ArgumentNullException(nameof(definition));
-            SettingType = settingType ?? throw new ArgumentNullException(nameof(settingType));
-            Description = configDescription ?? ConfigDescription.Empty;
-            if (Description.AcceptableValues != null && !SettingType.IsAssignableFrom(Description.AcceptableValues.ValueType))
-            {
-                throw new ArgumentException("configDescription.AcceptableValues is for a different type than the type of this setting");
-            }
+            ConfigFile = configFile;
+            Definition = definition;
+            SettingType = settingType;
+            Description = configDescription;
             DefaultValue = defaultValue;
         }
 
@@ -78,10 +74,6 @@ namespace BepInEx.Configuration
             else if (SettingType.IsEnum)
             {
                 text.Append("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType))).Append('\n');
-                if (SettingType.IsDefined(typeof(FlagsAttribute), false))
-                {
-                    text.Append("# Multiple values can be set at the same time by separating them with , (e.g. Debug, Warning)").Append('\n');
-                }
             }
         }
     }
@@ -132,35 +124,15 @@ namespace BepInEx.Configuration
     /// <summary>Limits on a setting's values, written into the file's comment.</summary>
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
     /// <summary>An inclusive range: values outside it are clamped to its ends.</summary>
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (maxValue == null)
-            {
-                throw new ArgumentNullException(nameof(maxValue));
-            }
-            if (minValue == null)
-            {
-                throw new ArgumentNullException(nameof(minValue));
-            }
-            if (minValue.CompareTo(maxValue) >= 0)
-            {
-                throw new ArgumentException("minValue has to be lower than maxValue");
-            }
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -181,11 +153,6 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        }
-
         public override string ToDescriptionString()
         {
             // Numbers in invariant culture so the file reads the same on every machine.
@@ -197,12 +164,6 @@ namespace BepInEx.Configuration
     /// <summary>Text form of the value types the config supports (BepInEx's TomlTypeConverter, reduced to what is used).</summary>
     internal static class TomlTypeConverter
     {
-        internal static bool CanConvert(Type type)
-        {
-            return type == typeof(bool) || type == typeof(int) || type == typeof(float) || type == typeof(KeyboardShortcut)
-                || type.IsEnum;
-        }
-
         internal static string ConvertToString(object value, Type type)
         {
             if (type == typeof(bool))

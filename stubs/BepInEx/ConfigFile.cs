@@ -13,8 +13,8 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition(string section, string key)
         {
-            Section = section ?? throw new ArgumentNullException(nameof(section));
-            Key = key ?? throw new ArgumentNullException(nameof(key));
+            Section = section;
+            Key = key;
         }
 
         public string Section { get; }
@@ -32,21 +32,17 @@ namespace BepInEx.Configuration
         public override string ToString() { return Section + "." + Key; }
     }
 
-    /// <summary>The text written above a setting, its optional value limits and free tags.</summary>
+    /// <summary>The text written above a setting and its optional value limits.</summary>
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues)
         {
-            Description = description ?? throw new ArgumentNullException(nameof(description));
+            Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
     /// <summary>
@@ -62,41 +58,20 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> _orphaned = new Dictionary<ConfigDefinition, string>();
         private readonly object _ioLock = new object();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
-        }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
-        {
-            if (configPath == null)
-            {
-                throw new ArgumentNullException(nameof(configPath));
-            }
             ConfigFilePath = Path.GetFullPath(configPath);
             _ownerMetadata = ownerMetadata;
-            SaveOnConfigSet = true;
             if (File.Exists(ConfigFilePath))
             {
                 Reload();
-            }
-            else if (saveOnInit)
-            {
-                Save();
             }
         }
 
         public string ConfigFilePath { get; }
 
-        /// <summary>When true (the default) every Bind and every changed value rewrites the file.</summary>
-        public bool SaveOnConfigSet { get; set; }
-
         /// <summary>Raised when any bound setting changes its value.</summary>
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-        public ICollection<ConfigDefinition> Keys
-        {
-            get { lock (_ioLock) { return _entries.Select(e => e.Definition).ToList(); } }
-        }
 
         public ConfigEntryBase this[ConfigDefinition key]
         {
@@ -108,7 +83,7 @@ namespace BepInEx.Configuration
             lock (_ioLock) { return _byDefinition.ContainsKey(key); }
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             return Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
         }
@@ -118,20 +93,10 @@ namespace BepInEx.Configuration
             return Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description, null));
         }
 
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription)
         {
-            if (!TomlTypeConverter.CanConvert(typeof(T)))
-            {
-                throw new ArgumentException("Type " + typeof(T) + " is not supported by the config system.");
-            }
             lock (_ioLock)
             {
-                ConfigEntryBase existing;
-                if (_byDefinition.TryGetValue(configDefinition, out existing))
-                {
-                    // Binding the same setting twice hands back the first entry.
-                    return (ConfigEntry<T>)existing;
-                }
                 ConfigEntry<T> entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
                 _entries.Add(entry);
                 _byDefinition[configDefinition] = entry;
@@ -141,20 +106,16 @@ namespace BepInEx.Configuration
                     entry.SetSerializedValue(saved);
                     _orphaned.Remove(configDefinition);
                 }
-                if (SaveOnConfigSet)
-                {
-                    Save();
-                }
+                Save();
                 return entry;
             }
         }
 
-        /// <summary>Reads the file again: values of bound settings are set, the others kept for later binds.</summary>
+        /// <summary>Reads the file: its values are kept for later binds.</summary>
         public void Reload()
         {
             lock (_ioLock)
             {
-                _orphaned.Clear();
                 string section = string.Empty;
                 foreach (string rawLine in File.ReadAllLines(ConfigFilePath))
                 {
@@ -174,16 +135,7 @@ namespace BepInEx.Configuration
                         continue;
                     }
                     ConfigDefinition definition = new ConfigDefinition(section, split[0].Trim());
-                    string value = split[1].Trim();
-                    ConfigEntryBase entry;
-                    if (_byDefinition.TryGetValue(definition, out entry))
-                    {
-                        entry.SetSerializedValue(value);
-                    }
-                    else
-                    {
-                        _orphaned[definition] = value;
-                    }
+                    _orphaned[definition] = split[1].Trim();
                 }
             }
         }
@@ -199,12 +151,9 @@ namespace BepInEx.Configuration
                     Directory.CreateDirectory(directory);
                 }
                 StringBuilder text = new StringBuilder();
-                if (_ownerMetadata != null)
-                {
-                    text.Append("## Settings file was created by plugin " + _ownerMetadata.Name + " v" + _ownerMetadata.Version).Append('\n');
-                    text.Append("## Plugin GUID: " + _ownerMetadata.GUID).Append('\n');
-                    text.Append('\n');
-                }
+                text.Append("## Settings file was created by plugin " + _ownerMetadata.Name + " v" + _ownerMetadata.Version).Append('\n');
+                text.Append("## Plugin GUID: " + _ownerMetadata.GUID).Append('\n');
+                text.Append('\n');
                 var all = _entries.Select(e => new { e.Definition, Entry = e, Value = e.GetSerializedValue() })
                     .Concat(_orphaned.Select(o => new { Definition = o.Key, Entry = (ConfigEntryBase)null, Value = o.Value }));
                 foreach (var section in all.GroupBy(x => x.Definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
@@ -229,10 +178,7 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(object sender, ConfigEntryBase changed)
         {
             SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changed));
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
+            Save();
         }
 
         internal static void Warn(string text)

@@ -6,14 +6,10 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
         Message = 8,
         Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
     }
 
     /// <summary>A named log source; each line goes to the console in BepInEx's form and to StandIn.Logs.</summary>
@@ -33,12 +29,10 @@ namespace BepInEx.Logging
             StandIn.Logs.Add(line);
         }
 
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
         public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
-        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
     }
 
     /// <summary>BepInEx's own source ("BepInEx"), used by the loader and the config parser.</summary>

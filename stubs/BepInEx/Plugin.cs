@@ -30,7 +30,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; internal set; }
         public static string ConfigPath { get; internal set; }
-        public static string PluginPath { get; internal set; }
     }
 
     /// <summary>
@@ -43,14 +42,9 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            if (metadata == null)
-            {
-                throw new InvalidOperationException("Can't create an instance of " + GetType().FullName
-                    + " because it inherits from BaseUnityPlugin and the BepInPlugin attribute is missing.");
-            }
             Logger = new ManualLogSource(metadata.Name);
-            // BepInEx passes saveOnInit false: the file is first written by the first Bind.
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath ?? "", metadata.GUID + ".cfg"), false, metadata);
+            // The file is first written by the first Bind, as BepInEx does.
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
         }
 
         protected ManualLogSource Logger { get; }

@@ -32,7 +32,6 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None,
             Material,
             Chest,
             Legs
@@ -47,10 +46,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public int m_quality = 1;
-        public int m_variant;
-        public long m_crafterID;
-        public string m_crafterName = "";
         public bool m_equipped;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
@@ -75,10 +70,6 @@ public class Inventory
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = Mathf.Min(stack, item.m_shared.m_maxStackSize);
-        item.m_quality = quality;
-        item.m_variant = variant;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName;
         item.m_equipped = false;
         m_inventory.Add(item);
         return item;

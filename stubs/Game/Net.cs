@@ -50,11 +50,8 @@ public class ZPackage
     }
 
     public void Write(string data) { m_writer.Write(data); }
-    public void Write(int data) { m_writer.Write(data); }
     public string ReadString() { return m_reader.ReadString(); }
-    public int ReadInt() { return m_reader.ReadInt32(); }
     public void SetPos(int pos) { m_stream.Position = pos; }
-    public int GetPos() { return (int)m_stream.Position; }
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
 }
@@ -93,14 +90,7 @@ public class ZRpc
         m_functions[name] = (rpc, args) => f(rpc, args.Length > 0 && args[0] is T t ? t : default(T));
     }
 
-    public void Register(string name, Action<ZRpc> f)
-    {
-        m_functions[name] = (rpc, args) => f(rpc);
-    }
-
     public void Unregister(string name) { m_functions.Remove(name); }
-
-    public bool IsRegistered(string name) { return m_functions.ContainsKey(name); }
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -138,7 +128,6 @@ public class ZNetPeer
     public ZRpc m_rpc;
     public bool m_server;
     public long m_uid;
-    public string m_playerName = "";
 
     public ZNetPeer(ZRpc rpc, bool server)
     {

@@ -13,12 +13,10 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
@@ -31,13 +29,11 @@ public class Terminal : MonoBehaviour
     public class ConsoleCommand
     {
         public string Command;
-        public string Description;
         private readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
             Command = command.ToLowerInvariant();
-            Description = description;
             m_action = action;
             commands[Command] = this;
         }
@@ -47,7 +43,6 @@ public class Terminal : MonoBehaviour
 
     // Commands outlive worlds, as the game's do.
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
-    private static bool m_terminalInitialized;
     private static Terminal m_instance;
     public static Terminal instance { get { return m_instance; } }
 
@@ -59,18 +54,10 @@ public class Terminal : MonoBehaviour
 
     private void OnDestroy() { if (m_instance == this) m_instance = null; }
 
-    /// <summary>Registers the built-in commands, once.</summary>
+    /// <summary>Where the game registers its built-in commands (none are needed here).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InitTerminal()
     {
-        if (m_terminalInitialized) return;
-        m_terminalInitialized = true;
-        new ConsoleCommand("help", "Lists the commands", delegate(ConsoleEventArgs args)
-        {
-            var names = new List<string>(commands.Keys);
-            names.Sort(string.CompareOrdinal);
-            foreach (string n in names) args.Context.AddString(n + " - " + commands[n].Description);
-        });
     }
 
     /// <summary>Runs a typed line: the command named by its first word, else says it is unknown.</summary>

@@ -31,8 +31,6 @@ public class ZoneSystem : MonoBehaviour
         return m_globalKeys.TryGetValue(name.ToLowerInvariant(), out value);
     }
 
-    public void RemoveGlobalKey(string name) { m_globalKeys.Remove(name.ToLowerInvariant()); }
-
     /// <summary>Every key as "name value".</summary>
     public List<string> GetGlobalKeys()
     {

@@ -12,8 +12,6 @@ namespace StandIn
         /// <summary>The fixed step Time advances per frame.</summary>
         public const float DeltaTime = 0.05f;
 
-        private static bool s_inStep;
-
         /// <summary>
         /// One frame: Time advances; the keys queued by Press go down; each live behaviour
         /// (enabled, active in the hierarchy; ordered by [DefaultExecutionOrder], then creation)
@@ -23,11 +21,6 @@ namespace StandIn
         /// </summary>
         public static void Step()
         {
-            if (s_inStep)
-            {
-                throw new InvalidOperationException("Frames.Step called from inside a frame");
-            }
-            s_inStep = true;
             try
             {
                 UnityEngine.Time.Advance(DeltaTime);
@@ -83,7 +76,6 @@ namespace StandIn
             finally
             {
                 Input.EndFrame();
-                s_inStep = false;
             }
         }
 

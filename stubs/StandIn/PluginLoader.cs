@@ -30,7 +30,6 @@ namespace StandIn
             }
             Paths.BepInExRootPath = Path.Combine(Path.GetFullPath(gameDir), "BepInEx");
             Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
-            Paths.PluginPath = Path.Combine(Paths.BepInExRootPath, "plugins");
             Directory.CreateDirectory(Paths.ConfigPath);
 
             _manager = new GameObject("BepInEx_Manager");
@@ -131,16 +130,7 @@ namespace StandIn
 
         private static IEnumerable<Type> PluginTypes(Assembly assembly)
         {
-            Type[] types;
-            try
-            {
-                types = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException e)
-            {
-                types = e.Types.Where(t => t != null).ToArray();
-            }
-            return types.Where(t => t.IsClass && !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t)
+            return assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t)
                 && Attribute.IsDefined(t, typeof(BepInPlugin)));
         }
     }

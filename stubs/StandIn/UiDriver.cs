@@ -26,10 +26,6 @@ namespace StandIn
         /// </summary>
         public static bool Click(string label)
         {
-            if (label == null)
-            {
-                return false;
-            }
             string core = SplitIndex(label.Trim(), out int index);
             List<Visible> visible = VisibleObjects();
 
@@ -59,10 +55,6 @@ namespace StandIn
         /// </summary>
         public static bool Slide(string row, float value)
         {
-            if (row == null)
-            {
-                return false;
-            }
             List<Visible> visible = VisibleObjects();
             GameObject scope = FindRow(visible, row.Trim(), s => FirstSlider(visible, s) != null);
             Slider slider = scope != null ? FirstSlider(visible, scope) : null;

@@ -12,9 +12,6 @@ namespace StandIn
 {
     public static class World
     {
-        /// <summary>Where profiles are saved (characters/NAME.json); null: the game dir given to the loader, else the current directory.</summary>
-        public static string SaveDir;
-
         /// <summary>ZDO field names the host prints by name (fields are stored under their hashes).</summary>
         public static readonly List<string> FieldNames = new List<string> { "cylavia.body", "cylavia.eyes", "cylavia.tattoo", "cylavia.shape" };
 
@@ -83,7 +80,7 @@ namespace StandIn
             ZNet net = StartSession(false, false);
             ZRpc client, server;
             ZRpc.Pair(out client, out server);
-            net.m_peers.Add(new ZNetPeer(client, true) { m_uid = s_nextUid++, m_playerName = "server" });
+            net.m_peers.Add(new ZNetPeer(client, true) { m_uid = s_nextUid++ });
             ServerRpc = server;
             if (serverKeys != null)
             {
@@ -108,7 +105,7 @@ namespace StandIn
             if (net == null || !net.IsServer()) throw new InvalidOperationException("no server to connect to");
             ZRpc serverEnd, clientEnd;
             ZRpc.Pair(out serverEnd, out clientEnd);
-            net.m_peers.Add(new ZNetPeer(serverEnd, false) { m_uid = s_nextUid++, m_playerName = peerName });
+            net.m_peers.Add(new ZNetPeer(serverEnd, false) { m_uid = s_nextUid++ });
             return clientEnd;
         }
 
@@ -332,7 +329,6 @@ namespace StandIn
 
         private static string SaveFolder()
         {
-            if (!string.IsNullOrEmpty(SaveDir)) return SaveDir;
             string root = BepInEx.Paths.BepInExRootPath;
             if (!string.IsNullOrEmpty(root)) return Path.GetDirectoryName(Path.GetFullPath(root));
             return Directory.GetCurrentDirectory();
