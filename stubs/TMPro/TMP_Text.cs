@@ -10,16 +10,12 @@ namespace TMPro
     {
         Normal = 0,
         Bold = 1,
-        Italic = 2,
-        Underline = 4,
     }
 
     /// <summary>Horizontal flag (Left 1, Center 2, Right 4) plus vertical flag (Top 256, Middle 512).</summary>
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
         Left = 513,
         Center = 514,
         Right = 516,
@@ -29,8 +25,6 @@ namespace TMPro
     {
         Overflow = 0,
         Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3,
     }
 
     public enum TextWrappingModes

@@ -11,7 +11,6 @@ namespace UnityEngine.UI
         {
             ConstantPixelSize = 0,
             ScaleWithScreenSize = 1,
-            ConstantPhysicalSize = 2,
         }
 
         protected CanvasScaler()
@@ -26,7 +25,7 @@ namespace UnityEngine.UI
 
         public float matchWidthOrHeight { get; set; }
 
-        public float scaleFactor { get; set; } = 1f;
+        public float scaleFactor { get; } = 1f;
 
         /// <summary>
         /// The canvas scale for a screen: with ScaleWithScreenSize, the width and height ratios

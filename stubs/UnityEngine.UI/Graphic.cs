@@ -46,7 +46,6 @@ namespace UnityEngine.UI
         {
             Simple = 0,
             Sliced = 1,
-            Tiled = 2,
             Filled = 3,
         }
 

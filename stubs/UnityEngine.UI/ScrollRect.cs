@@ -8,7 +8,6 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Unrestricted = 0,
             Elastic = 1,
             Clamped = 2,
         }
@@ -17,7 +16,6 @@ namespace UnityEngine.UI
         {
             Permanent = 0,
             AutoHide = 1,
-            AutoHideAndExpandViewport = 2,
         }
 
         private RectTransform m_Content;

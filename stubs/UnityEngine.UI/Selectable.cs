@@ -12,10 +12,7 @@ namespace UnityEngine.UI
         public enum Mode
         {
             None = 0,
-            Horizontal = 1,
-            Vertical = 2,
             Automatic = 3,
-            Explicit = 4,
         }
 
         public Mode mode { get; set; }
@@ -255,9 +252,7 @@ namespace UnityEngine.UI
         public enum Direction
         {
             LeftToRight = 0,
-            RightToLeft = 1,
             BottomToTop = 2,
-            TopToBottom = 3,
         }
 
         private RectTransform m_HandleRect;

@@ -8,8 +8,6 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2,
     }
 
     /// <summary>The root of a piece of UI; only what lies below an enabled Canvas is shown.</summary>
@@ -26,7 +24,7 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
 
         /// <summary>Set by a CanvasScaler in Unity; here CanvasScaler computes it on request.</summary>
-        public float scaleFactor { get; set; } = 1f;
+        public float scaleFactor { get; } = 1f;
     }
 
     /// <summary>Fades and gates a subtree: alpha, whether its controls take input and raycasts.</summary>
@@ -76,11 +74,6 @@ namespace UnityEngine
             float px = (screenPoint.x - sw * 0.5f) / scale;
             float py = (screenPoint.y - sh * 0.5f) / scale;
             return px >= x && px < x + w && py >= y && py < y + h;
-        }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
-        {
-            return RectangleContainsScreenPoint(rect, screenPoint, null);
         }
 
         private static float ScaleOf(Canvas canvas, float sw, float sh)

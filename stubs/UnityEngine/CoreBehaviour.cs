@@ -61,30 +61,14 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get { return m_gameObject.tag; }
-            set { m_gameObject.tag = value; }
-        }
-
         public T GetComponent<T>()
         {
             return m_gameObject.GetComponent<T>();
         }
 
-        public Component GetComponent(Type type)
-        {
-            return m_gameObject.GetComponent(type);
-        }
-
         public T[] GetComponents<T>()
         {
             return m_gameObject.GetComponents<T>();
-        }
-
-        public T GetComponentInChildren<T>()
-        {
-            return m_gameObject.GetComponentInChildren<T>(false);
         }
 
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -100,16 +84,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             return m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            return m_gameObject.GetComponentInParent<T>(false);
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            return m_gameObject.GetComponentInParent<T>(includeInactive);
         }
     }
 
@@ -131,26 +105,11 @@ namespace UnityEngine
         public bool enabled
         {
             get { return m_enabled; }
-            set
-            {
-                if (m_enabled == value)
-                {
-                    return;
-                }
-                m_enabled = value;
-                UpdateLifecycle();
-            }
         }
 
         public bool isActiveAndEnabled
         {
             get { return m_enabled && !WasDestroyed && !BeingDestroyed && gameObject != null && gameObject.activeInHierarchy; }
-        }
-
-        /// <summary>True once Awake ran (OnDestroy is only sent to behaviours that woke).</summary>
-        internal bool Awoken
-        {
-            get { return m_awoken; }
         }
 
         /// <summary>Sends whatever Awake/OnEnable/OnDisable the current state calls for.</summary>
@@ -216,19 +175,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.Owner == this)
-            {
-                routine.Stop();
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            CoroutineRunner.StopWhere(c => c.Owner == this && c.Root == routine);
-        }
-
         public void StopAllCoroutines()
         {
             CoroutineRunner.StopWhere(c => c.Owner == this);
@@ -263,12 +209,10 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator root)
         {
             Owner = owner;
-            Root = root;
             m_stack.Push(root);
         }
 
         internal MonoBehaviour Owner { get; }
-        internal IEnumerator Root { get; }
         internal bool Done { get; private set; }
         internal WaitKind Waiting { get; private set; }
         internal int YieldFrame { get; private set; }
@@ -435,11 +379,6 @@ namespace UnityEngine
             }
             s_methods[(type, message)] = found;
             return found;
-        }
-
-        internal static bool Has(Behaviour b, string message)
-        {
-            return b is MonoBehaviour && Find(b.GetType(), message) != null;
         }
 
         internal static void Send(Behaviour b, string message)

@@ -18,10 +18,6 @@ namespace UnityEngine
         private bool m_activeSelf = true;
         private bool m_dying;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, false)
         {
         }
@@ -75,14 +71,7 @@ namespace UnityEngine
             get { return m_transform; }
         }
 
-        public GameObject gameObject
-        {
-            get { return this; }
-        }
-
         public string tag { get; set; } = "Untagged";
-
-        public int layer { get; set; }
 
         public bool activeSelf
         {
@@ -223,18 +212,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_components)
-            {
-                if (type.IsInstanceOfType(c))
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -246,11 +223,6 @@ namespace UnityEngine
                 }
             }
             return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>()
-        {
-            return GetComponentInChildren<T>(false);
         }
 
         /// <summary>This object first, then its children depth first.</summary>
@@ -271,11 +243,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -287,30 +254,6 @@ namespace UnityEngine
                 }
             }
             return list.ToArray();
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            return GetComponentInParent<T>(false);
-        }
-
-        /// <summary>This object first, then its parents upwards.</summary>
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            for (Transform t = m_transform; t != null; t = t.ParentRaw)
-            {
-                GameObject go = t.gameObject;
-                if (!includeInactive && !go.activeInHierarchy)
-                {
-                    continue;
-                }
-                T found = go.GetComponent<T>();
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return default;
         }
 
         // ---- Destruction ---------------------------------------------------------------------

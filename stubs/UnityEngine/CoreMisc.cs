@@ -15,16 +15,6 @@ namespace UnityEngine
 
         public static int frameCount { get; private set; }
 
-        public static float time
-        {
-            get { return (float)s_now; }
-        }
-
-        public static float deltaTime
-        {
-            get { return s_delta; }
-        }
-
         public static float unscaledTime
         {
             get { return (float)s_now; }
@@ -33,11 +23,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime
         {
             get { return s_delta; }
-        }
-
-        public static float realtimeSinceStartup
-        {
-            get { return (float)s_now; }
         }
 
         public static double realtimeSinceStartupAsDouble
@@ -117,7 +102,6 @@ namespace UnityEngine
         None = 0,
         Backspace = 8,
         Tab = 9,
-        Clear = 12,
         Return = 13,
         Pause = 19,
         Escape = 27,
@@ -207,9 +191,6 @@ namespace UnityEngine
         F10 = 291,
         F11 = 292,
         F12 = 293,
-        F13 = 294,
-        F14 = 295,
-        F15 = 296,
         Numlock = 300,
         CapsLock = 301,
         ScrollLock = 302,
@@ -219,22 +200,17 @@ namespace UnityEngine
         LeftControl = 306,
         RightAlt = 307,
         LeftAlt = 308,
-        RightCommand = 309,
-        LeftCommand = 310,
         Mouse0 = 323,
         Mouse1 = 324,
         Mouse2 = 325,
         Mouse3 = 326,
         Mouse4 = 327,
-        Mouse5 = 328,
-        Mouse6 = 329,
     }
 
     public enum CursorLockMode
     {
         None = 0,
         Locked = 1,
-        Confined = 2,
     }
 
     /// <summary>The mouse cursor's state; the frame loop's Reset puts it back to free and shown.</summary>

@@ -26,7 +26,7 @@ namespace UnityEngine
 
     /// <summary>
     /// Base of everything the engine owns. Once destroyed an object compares equal to null
-    /// (==, != and the bool conversion), as Unity's objects do, while the C# reference lives on.
+    /// (== and !=), as Unity's objects do, while the C# reference lives on.
     /// </summary>
     public class Object
     {
@@ -86,11 +86,6 @@ namespace UnityEngine
             return !(x == y);
         }
 
-        public static implicit operator bool(Object exists)
-        {
-            return !IsNull(exists);
-        }
-
         public override bool Equals(object other)
         {
             if (other is Object o)
@@ -104,11 +99,6 @@ namespace UnityEngine
         public override int GetHashCode()
         {
             return m_instanceId;
-        }
-
-        public override string ToString()
-        {
-            return m_name + " (" + GetType().FullName + ")";
         }
 
         // ---- Destroy -------------------------------------------------------------------------
@@ -172,11 +162,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            return FindFirstObjectByType<T>(FindObjectsInactive.Exclude);
-        }
-
         // ---- Instantiate ---------------------------------------------------------------------
 
         /// <summary>
@@ -222,16 +207,6 @@ namespace UnityEngine
             }
             root.RefreshLifecycle();
             return (T)map[original];
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return Instantiate(original, parent, false);
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Instantiate(original, null, true);
         }
 
         /// <summary>Makes the clone objects (no messages yet) and records original → clone.</summary>

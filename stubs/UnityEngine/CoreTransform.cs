@@ -1,7 +1,6 @@
 // Stand-in for Unity's Transform and RectTransform (hierarchy, local/world position, rotation and
 // scale maths, uGUI anchors and offsets); written for this project.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -10,7 +9,7 @@ namespace UnityEngine
     /// Position, rotation and scale relative to a parent; world values compose up the chain
     /// (translate · rotate · scale at each level, as Unity's matrices do).
     /// </summary>
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Vector3 m_localPosition = Vector3.zero;
         private Quaternion m_localRotation = Quaternion.identity;
@@ -35,7 +34,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return m_parent; }
-            set { SetParent(value, true); }
         }
 
         public int childCount
@@ -50,11 +48,6 @@ namespace UnityEngine
                 throw new ArgumentOutOfRangeException(nameof(index), "Transform child out of bounds");
             }
             return m_children[index];
-        }
-
-        public void SetParent(Transform parent)
-        {
-            SetParent(parent, true);
         }
 
         /// <summary>
@@ -171,11 +164,6 @@ namespace UnityEngine
             return current;
         }
 
-        public IEnumerator GetEnumerator()
-        {
-            return m_children.ToArray().GetEnumerator();
-        }
-
         // ---- Local and world values ----------------------------------------------------------
 
         public Vector3 localPosition
@@ -205,7 +193,6 @@ namespace UnityEngine
         public Quaternion rotation
         {
             get { return m_parent != null ? m_parent.rotation * m_localRotation : m_localRotation; }
-            set { m_localRotation = m_parent != null ? Quaternion.Inverse(m_parent.rotation) * value : value; }
         }
 
         /// <summary>World scale, ignoring the skew rotated parents can add (as Unity's is, lossy).</summary>
@@ -217,16 +204,6 @@ namespace UnityEngine
         public Vector3 right
         {
             get { return rotation * Vector3.right; }
-        }
-
-        public Vector3 up
-        {
-            get { return rotation * Vector3.up; }
-        }
-
-        public Vector3 forward
-        {
-            get { return rotation * Vector3.forward; }
         }
 
         public Vector3 TransformPoint(Vector3 p)
@@ -252,17 +229,6 @@ namespace UnityEngine
         {
             Vector3 inParent = m_parent != null ? m_parent.InverseTransformVector(v) : v;
             return Divide(Quaternion.Inverse(m_localRotation) * inParent, m_localScale);
-        }
-
-        /// <summary>A direction through rotation only.</summary>
-        public Vector3 TransformDirection(Vector3 d)
-        {
-            return rotation * d;
-        }
-
-        public Vector3 InverseTransformDirection(Vector3 d)
-        {
-            return Quaternion.Inverse(rotation) * d;
         }
 
         private static Vector3 Divide(Vector3 v, Vector3 by)

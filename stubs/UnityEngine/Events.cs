@@ -36,16 +36,6 @@ namespace UnityEngine.Events
             }
         }
 
-        public void RemoveListener(UnityAction call)
-        {
-            m_calls.Remove(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            m_calls.Clear();
-        }
-
         /// <summary>Calls the listeners present when Invoke starts (changes made by a listener
         /// take effect on the next Invoke, as in Unity).</summary>
         public void Invoke()
@@ -68,16 +58,6 @@ namespace UnityEngine.Events
             {
                 m_calls.Add(call);
             }
-        }
-
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            m_calls.Remove(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            m_calls.Clear();
         }
 
         public void Invoke(T0 arg0)

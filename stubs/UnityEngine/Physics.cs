@@ -8,15 +8,12 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction
     {
-        UseGlobal = 0,
         Ignore = 1,
-        Collide = 2,
     }
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
-        public float distance { get; set; }
+        public Vector3 point { get; }
     }
 
     public static class Physics
@@ -48,8 +45,6 @@ namespace UnityEngine
             { "vehicle", 12 },
         };
 
-        public int value { get; set; }
-
         public static int NameToLayer(string layerName)
         {
             int layer;
@@ -72,7 +67,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool isTrigger { get; set; }
     }
 
     public class CapsuleCollider : Collider
