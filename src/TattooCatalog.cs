@@ -239,9 +239,9 @@ namespace Cylavia.MeadMakeover
             const int Samples = 2; // sub-pixel samples per axis: antialias the hairline linework
             for (int v = Math.Max(0, vStart); v <= Math.Min(height - 1, vEnd); v++)
             {
-                // With a bottom-left origin the row index is flipped, so v still counts up from
+                // With a top-left origin the row index is flipped, so v still counts up from
                 // the bottom as Coverage expects.
-                int iy = originBottomLeft ? (height - 1 - v) : v;
+                int iy = originBottomLeft ? v : (height - 1 - v);
                 for (int u = Math.Max(0, uStart); u <= Math.Min(width - 1, uEnd); u++)
                 {
                     float cov = 0f;

@@ -93,7 +93,7 @@ namespace MeadMakeover.Tests
             TattooPainter.Paint(buf, W, W, 1, new TattooChoice(1, 0), 1f, 1f, 1f, true);
             int[] inked = diff();
             Assert.NotEmpty(inked);
-            Assert.All(inked, p => Assert.True(p % W >= 8 && p % W <= 64 && W - 1 - p / W >= 12 && W - 1 - p / W <= 52));
+            Assert.All(inked, p => Assert.True(p % W >= 8 && p % W <= 64 && p / W >= 12 && p / W <= 52));
         }
 
         [Fact]
