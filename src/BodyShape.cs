@@ -84,23 +84,23 @@ namespace Cylavia.MeadMakeover
                 }
             }
             // 99 serves as the no-cap value, which LastInfo prints as "any".
-            float breastMax = 99f, butMax = 99f;
+            float breastMax = 99f, buttMax = 99f;
             if (!IgnoreArmorCaps)
             {
                 ArmorShapeCaps.Limits(Hash(ChestField, vis), Hash(LegField, vis),
                     MeadMakeoverPlugin.Cfg.UnknownArmorCapCm.Value,
-                    out breastMax, out butMax,
+                    out breastMax, out buttMax,
                     MeadMakeoverPlugin.Cfg.ShapeStyleSetting.Value);
             }
             // The requested values are halved before capping, e.g. Breast 10 becomes a request of
             // 5 cm.
             float breast = ArmorShapeCaps.Limit(shape.Breast * 0.5f, breastMax);
-            float butt = ArmorShapeCaps.Limit(shape.Butt * 0.5f, butMax);
+            float butt = ArmorShapeCaps.Limit(shape.Butt * 0.5f, buttMax);
             if (object.ReferenceEquals(pl, Player.m_localPlayer))
             {
                 LastInfo = "requested " + F(shape.Breast * 0.5f) + " / " + F(shape.Butt * 0.5f)
                     + " cm; armor allows " + (breastMax >= 99f ? "any" : F(breastMax)) + " / "
-                    + (butMax >= 99f ? "any" : F(butMax)) + " cm; drawn " + F(breast) + " / " + F(butt)
+                    + (buttMax >= 99f ? "any" : F(buttMax)) + " cm; drawn " + F(breast) + " / " + F(butt)
                     + " cm" + (string.IsNullOrEmpty(LastMeshInfo) ? "" : "; mesh " + LastMeshInfo);
             }
             // Identify the body model: our own mesh maps back to the model we patched,
@@ -435,12 +435,12 @@ namespace Cylavia.MeadMakeover
             // Missing or mismatched bone weights fall back to all-zero weights, so the arrays keep
             // one entry per vertex.
             d.Bw = bw != null && bw.Length == v.Length ? bw : new BoneWeight[v.Length];
-            Transform[] sb = smr.bones;
-            HashSet<int> bb = Indices(sb, BreastBones), kb = Indices(sb, ButtBones);
+            Transform[] bones = smr.bones;
+            HashSet<int> breastIdx = Indices(bones, BreastBones), buttIdx = Indices(bones, ButtBones);
             for (int i = 0; i < bw.Length && i < v.Length; i++)
             {
-                d.Breast[i] = Share(bw[i], bb);
-                d.Butt[i] = Share(bw[i], kb);
+                d.Breast[i] = Share(bw[i], breastIdx);
+                d.Butt[i] = Share(bw[i], buttIdx);
             }
             return d;
         }

@@ -73,16 +73,16 @@ namespace Cylavia.MeadMakeover
             Texture cur = mat.GetTexture(MainTex);
             // Our slot holds our bake only if the material still shows the exact texture we
             // assigned; if anything else replaced it, we treat the slot as not ours.
-            bool dirty = d.EyeTexInUse != null && cur == d.EyeTexInUse; // we own this slot right now
+            bool ownSlot = d.EyeTexInUse != null && cur == d.EyeTexInUse; // we own this slot right now
             // When we own the slot, the texture is our copy and matches no base, so the model
             // index has to come from what we stored at bake time.
-            int model = dirty ? d.EyeModel : IndexOfBase(vis, cur);
+            int model = ownSlot ? d.EyeModel : IndexOfBase(vis, cur);
 
             bool anyOverlay = eyes.HasValue || !tattoo.IsNone;
             if (!anyOverlay)
             {
                 // Nothing enabled: hand back the base of the model our slot currently holds.
-                if (dirty && model >= 0) mat.SetTexture(MainTex, vis.m_models[model].m_baseMaterial.GetTexture(MainTex));
+                if (ownSlot && model >= 0) mat.SetTexture(MainTex, vis.m_models[model].m_baseMaterial.GetTexture(MainTex));
                 Release(d);
                 return;
             }
@@ -113,7 +113,7 @@ namespace Cylavia.MeadMakeover
             Entry onto;
             // Same key, same model and our texture still in the slot: nothing to do, and no extra
             // reference is taken.
-            if (dirty && d.EyeKeyInUse == key && model == d.EyeModel) return; // already this
+            if (ownSlot && d.EyeKeyInUse == key && model == d.EyeModel) return; // already this
             // If the bake fails we return before Release, so the player keeps the texture and
             // reference they already had.
             onto = GetOrBake(key, model, baseTex, eyes, tattoo, skin);

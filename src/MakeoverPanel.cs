@@ -703,17 +703,17 @@ namespace Cylavia.MeadMakeover
                 b.onClick = new Button.ButtonClickedEvent();
                 b.navigation = new Navigation { mode = Navigation.Mode.None };
                 // The cloned label stays on one line and shrinks to fit its cell.
-                var label2 = clone.GetComponentInChildren<TMP_Text>(true);
-                if (label2 != null)
+                var cloneLabel = clone.GetComponentInChildren<TMP_Text>(true);
+                if (cloneLabel != null)
                 {
-                    label2.text = label;
-                    label2.textWrappingMode = TextWrappingModes.NoWrap;
-                    label2.overflowMode = TextOverflowModes.Ellipsis;
-                    label2.enableAutoSizing = true;
-                    label2.fontSizeMin = 12f;
+                    cloneLabel.text = label;
+                    cloneLabel.textWrappingMode = TextWrappingModes.NoWrap;
+                    cloneLabel.overflowMode = TextOverflowModes.Ellipsis;
+                    cloneLabel.enableAutoSizing = true;
+                    cloneLabel.fontSizeMin = 12f;
                     // Auto-size is capped at the template's size or 24, whichever is smaller, and
                     // it shrinks down to 12 for long labels.
-                    label2.fontSizeMax = Mathf.Min(label2.fontSize, 24f);
+                    cloneLabel.fontSizeMax = Mathf.Min(cloneLabel.fontSize, 24f);
                 }
             }
             else

@@ -9,21 +9,21 @@ namespace Cylavia.MeadMakeover
         public static int Of(string s)
         {
             // Two interleaved djb2-style accumulators, one over even characters and one over odd,
-            // stop at the end or at a NUL, then mix as num + num2 * 1566083941 with int
+            // stop at the end or at a NUL, then mix as even + odd * 1566083941 with int
             // wraparound. The result depends only on the characters, so it matches on every client
             // and every run, unlike string.GetHashCode.
-            int num = 5381;
-            int num2 = num;
+            int even = 5381;
+            int odd = even;
             for (int i = 0; i < s.Length && s[i] != '\0'; i += 2)
             {
-                num = (num << 5) + num ^ s[i];
+                even = (even << 5) + even ^ s[i];
                 if (i == s.Length - 1 || s[i + 1] == '\0')
                 {
                     break;
                 }
-                num2 = (num2 << 5) + num2 ^ s[i + 1];
+                odd = (odd << 5) + odd ^ s[i + 1];
             }
-            return num + num2 * 1566083941;
+            return even + odd * 1566083941;
         }
 
         /// <summary>

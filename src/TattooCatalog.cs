@@ -255,9 +255,9 @@ namespace Cylavia.MeadMakeover
                     if (cov <= 0f) continue;
                     // Only the RGB channels are blended; alpha at i + 3 is left as it was.
                     int i = (iy * width + u) * 4;
-                    rgba[i] = B(rgba[i] / 255f + (inkR - rgba[i] / 255f) * cov);
-                    rgba[i + 1] = B(rgba[i + 1] / 255f + (inkG - rgba[i + 1] / 255f) * cov);
-                    rgba[i + 2] = B(rgba[i + 2] / 255f + (inkB - rgba[i + 2] / 255f) * cov);
+                    rgba[i] = To8(rgba[i] / 255f + (inkR - rgba[i] / 255f) * cov);
+                    rgba[i + 1] = To8(rgba[i + 1] / 255f + (inkG - rgba[i + 1] / 255f) * cov);
+                    rgba[i + 2] = To8(rgba[i + 2] / 255f + (inkB - rgba[i + 2] / 255f) * cov);
                 }
             }
         }
@@ -265,6 +265,6 @@ namespace Cylavia.MeadMakeover
         /// <summary>
         /// Rounds and clamps to 0..255 so the blended channel cannot wrap around as a byte.
         /// </summary>
-        private static byte B(float x) { return (byte)Math.Max(0, Math.Min(255, (int)Math.Round(x * 255f))); }
+        private static byte To8(float x) { return (byte)Math.Max(0, Math.Min(255, (int)Math.Round(x * 255f))); }
     }
 }
