@@ -195,15 +195,15 @@ namespace Cylavia.MeadMakeover
 
             string body, eyes, tattoo, shape;
             AppearanceState state;
-            MeadConfig cfgB = MeadMakeoverPlugin.Cfg;
+            MeadConfig cfg = MeadMakeoverPlugin.Cfg;
             // An active preview overrides both the customData and ZDO sources, so unsaved edits
             // show on the body.
             if (_previews.TryGetValue(p, out state))
             {
-                body = AppearanceStore.BodyString(state, cfgB.Exposure);
-                eyes = AppearanceStore.EyesString(state, cfgB.EyesEnabled);
-                tattoo = AppearanceStore.TattooString(state, cfgB.TattooEnabled);
-                shape = AppearanceStore.ShapeString(state, cfgB.ShapeEnabled);
+                body = AppearanceStore.BodyString(state, cfg.Exposure);
+                eyes = AppearanceStore.EyesString(state, cfg.EyesEnabled);
+                tattoo = AppearanceStore.TattooString(state, cfg.TattooEnabled);
+                shape = AppearanceStore.ShapeString(state, cfg.ShapeEnabled);
             }
             else if (localLike)
             {
@@ -225,16 +225,15 @@ namespace Cylavia.MeadMakeover
                 shape = zdo.GetString(AppearanceHash.Shape, "");
             }
 
-            MeadConfig dcfg = MeadMakeoverPlugin.Cfg;
             // Resolve is called every frame, but it only recomputes when a string or switch
             // differs from the last frame.
             ResolvedAppearance resolved = _cache.Resolve(p.GetInstanceID(), body, eyes, tattoo, shape,
-                                                         dcfg.Exposure, dcfg.EyesEnabled, dcfg.TattooEnabled, dcfg.ShapeEnabled, out bool driverChanged);
+                                                         cfg.Exposure, cfg.EyesEnabled, cfg.TattooEnabled, cfg.ShapeEnabled, out bool driverChanged);
 
             // Eyes and tattoo ride the same tiny body cache: resolve once per data, acquire the
             // shared texture, hand it to the drivers. Checked only when something is engaged
             // AND every 0.25 s, so a player wearing neither never touches the lookup. `resolved`
-            // already carries both axes with their switches baked in (via dcfg above).
+            // already carries both axes with their switches baked in (via cfg above).
             if (Time.unscaledTime >= driver.NextEyeCheck)
             {
                 driver.NextEyeCheck = Time.unscaledTime + 0.25f;

@@ -311,7 +311,7 @@ namespace Cylavia.MeadMakeover
             // away the previous refinement.
             b.Refined.Clear();
             ShapeMeshPlan plan = ShapeRefine.Build(b.V, b.Subs[0], c.Tuning(model),
-                (int)c.ShapeStyleSetting.Value == 0 ? 0 : c.ShapeSubdivision.Value);
+                c.ShapeStyleSetting.Value == ShapeStyle.Simple ? 0 : c.ShapeSubdivision.Value);
             int n = b.V.Length / 3;
             r = new Refined { Plan = plan };
             r.V = ShapeRefine.Expand(b.V, 3, plan, false);

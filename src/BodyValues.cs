@@ -114,7 +114,7 @@ namespace Cylavia.MeadMakeover
                 if (sb.Length > 0) sb.Append(' ');
                 // Positive values get an explicit '+', e.g. a slot at 5 prints as id+5%; negatives
                 // carry their own '-'.
-                sb.Append((object)BodyLimits.Defs[i].Id)
+                sb.Append(BodyLimits.Defs[i].Id)
                   .Append(_p[i] > 0 ? "+" : "")
                   .Append(_p[i].ToString(CultureInfo.InvariantCulture))
                   .Append('%');

@@ -414,14 +414,13 @@ namespace Cylavia.MeadMakeover
                 // Dome tilts the direction outward with distance from the centre, and OutX biases
                 // it sideways on each half; the z part stays at ±1 before normalising.
                 float u = z.Dome * ix + side * z.OutX, v = z.Dome * iy;
-                float weight = facing;
-                float l = (float)Math.Sqrt(u * u + v * v + weight * weight);
+                float l = (float)Math.Sqrt(u * u + v * v + facing * facing);
                 float scale = cm / 100f * (mask[i] / peak);
                 float X, Y, Z;
                 if (cm > 0f)
                 {
                     // Enlargement never pushes into the body.
-                    X = u / l * scale; Y = v / l * scale; Z = weight / l * scale;
+                    X = u / l * scale; Y = v / l * scale; Z = facing / l * scale;
                     if (z.Front ? Z < 0f : Z > 0f) Z = 0f;
                 }
                 else
@@ -432,7 +431,7 @@ namespace Cylavia.MeadMakeover
                     // Same soft tanh cap as in ZoneSimple, applied to the whole vector; zero gap
                     // stops the vertex entirely.
                     float factor = length > 1e-9f && gap > 1e-6f ? (float)(gap * Math.Tanh(length / gap)) / length : 0f;
-                    X = u / l * scale * factor; Y = v / l * scale * factor; Z = weight / l * scale * factor;
+                    X = u / l * scale * factor; Y = v / l * scale * factor; Z = facing / l * scale * factor;
                 }
                 dx[i] += X; dy[i] += Y; dz[i] += Z;
             }

@@ -362,8 +362,7 @@ namespace Cylavia.MeadMakeover
             _panel = new GameObject("Panel", typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup));
             _panel.transform.SetParent(_canvasGo.transform, false);
             _panelRt = (RectTransform)_panel.transform;
-            var prt = _panelRt;
-            prt.anchorMin = prt.anchorMax = new Vector2(1f, 0.5f);
+            _panelRt.anchorMin = _panelRt.anchorMax = new Vector2(1f, 0.5f);
             _panelRt.pivot = new Vector2(1f, 0.5f);
             _panelRt.anchoredPosition = new Vector2(-30f, 0f);
             _panelRt.sizeDelta = new Vector2(PanelWidth, PanelHeight);

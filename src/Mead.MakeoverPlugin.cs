@@ -53,8 +53,7 @@ namespace Cylavia.MeadMakeover
             Runtime = new AppearanceRuntime();
             // The authorizer gets a delegate, not a result, so host or admin status is checked at
             // use time and follows changes during the session.
-            Func<bool> isAdminOrHost = IsAdminOrHost;
-            Access.Register(new DevAdminAuthorizer(isAdminOrHost,
+            Access.Register(new DevAdminAuthorizer(IsAdminOrHost,
                 Cfg.DevAllowAnyone.Value || Cfg.LabMode.Value, 600000));
             // A failed hook install is only logged, so the policy sync and the rest of the plugin
             // still run without the patches.

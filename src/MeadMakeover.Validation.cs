@@ -353,7 +353,7 @@ namespace Cylavia.MeadMakeover
                 if (GUILayout.Button("Open service panel")) { var denyReason = ServiceFlow.TryOpen(ServiceScope.All, "lab"); Status(denyReason == null ? "service panel opened" : "denied: " + denyReason); }
                 GUILayout.EndHorizontal();
                 GUILayout.Label("RANGES: " + (BodyLimits.Diagnostic ? "DIAGNOSTIC (Height " + BodyLimits.Defs[0].MinPercent + ".." + BodyLimits.Defs[0].MaxPercent
-                    + ", torso up to +-" + BodyLimits.Defs[1].MaxPercent + ", breast/butt " + ShapeLimits.BreastMin + ".." + ShapeLimits.BreastMax + " = " + ((ShapeLimits.BreastMax * 0.5f).ToString("0")) + " cm)" : "production"));
+                    + ", torso up to +-" + BodyLimits.Defs[1].MaxPercent + ", breast/butt " + ShapeLimits.BreastMin + ".." + ShapeLimits.BreastMax + " = " + (ShapeLimits.BreastMax * 0.5f).ToString("0") + " cm)" : "production"));
                 GUILayout.BeginHorizontal();
                 if (GUILayout.Button("All PRODUCTION max (+)")) SetAll(1, false);
                 if (GUILayout.Button("All PRODUCTION max (-)")) SetAll(-1, false);

@@ -127,11 +127,10 @@ namespace Cylavia.MeadMakeover
 
                 // The handler keeps this peer so OnRequest can check that the request came on the
                 // peer's own connection.
-                var peer1 = peer;
                 if (net.IsServer())
                 {
                     peer.m_rpc.Register<ZPackage>(RequestRpc,
-                        (rpc, pkg) => OnRequest(peer1, rpc, pkg));
+                        (rpc, pkg) => OnRequest(peer, rpc, pkg));
                 }
                 else if (ReferenceEquals(peer, net.GetServerPeer()))
                 {
