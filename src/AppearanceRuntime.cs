@@ -236,7 +236,7 @@ namespace Cylavia.MeadMakeover
             // already carries both axes with their switches baked in (via cfg above).
             if (Time.unscaledTime >= driver.NextEyeCheck)
             {
-                driver.NextEyeCheck = Time.unscaledTime + 0.25f;
+                driver.NextEyeCheck = Time.unscaledTime + EyeTextures.CheckIntervalSeconds;
                 // Texture work also runs when nothing is engaged but a texture is still held, so
                 // it can be released.
                 if (resolved.State.Eyes.HasValue || !resolved.State.Tattoo.IsNone || driver.EyeTexInUse != null)

@@ -84,7 +84,7 @@ namespace Cylavia.MeadMakeover
                 }
             }
             // 99 serves as the no-cap value, which LastInfo prints as "any".
-            float breastMax = 99f, buttMax = 99f;
+            float breastMax = ArmorShapeCaps.Unlimited, buttMax = ArmorShapeCaps.Unlimited;
             if (!IgnoreArmorCaps)
             {
                 ArmorShapeCaps.Limits(Hash(ChestField, vis), Hash(LegField, vis),
@@ -94,13 +94,13 @@ namespace Cylavia.MeadMakeover
             }
             // The requested values are halved before capping, e.g. Breast 10 becomes a request of
             // 5 cm.
-            float breast = ArmorShapeCaps.Limit(shape.Breast * 0.5f, breastMax);
-            float butt = ArmorShapeCaps.Limit(shape.Butt * 0.5f, buttMax);
+            float breast = ArmorShapeCaps.Limit(shape.Breast * ShapeLimits.CmPerUnit, breastMax);
+            float butt = ArmorShapeCaps.Limit(shape.Butt * ShapeLimits.CmPerUnit, buttMax);
             if (object.ReferenceEquals(pl, Player.m_localPlayer))
             {
-                LastInfo = "requested " + F(shape.Breast * 0.5f) + " / " + F(shape.Butt * 0.5f)
-                    + " cm; armor allows " + (breastMax >= 99f ? "any" : F(breastMax)) + " / "
-                    + (buttMax >= 99f ? "any" : F(buttMax)) + " cm; drawn " + F(breast) + " / " + F(butt)
+                LastInfo = "requested " + F(shape.Breast * ShapeLimits.CmPerUnit) + " / " + F(shape.Butt * ShapeLimits.CmPerUnit)
+                    + " cm; armor allows " + (breastMax >= ArmorShapeCaps.Unlimited ? "any" : F(breastMax)) + " / "
+                    + (buttMax >= ArmorShapeCaps.Unlimited ? "any" : F(buttMax)) + " cm; drawn " + F(breast) + " / " + F(butt)
                     + " cm" + (string.IsNullOrEmpty(LastMeshInfo) ? "" : "; mesh " + LastMeshInfo);
             }
             // Identify the body model: our own mesh maps back to the model we patched,

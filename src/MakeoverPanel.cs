@@ -821,7 +821,7 @@ namespace Cylavia.MeadMakeover
                 slider.value = v;
                 _suppress = false;
                 val.text = (v > 0 ? "+" : "") + v.ToString(CultureInfo.InvariantCulture)
-                    + " (" + (v * 0.5f).ToString("0.0", CultureInfo.InvariantCulture) + " cm)";
+                    + " (" + (v * ShapeLimits.CmPerUnit).ToString("0.0", CultureInfo.InvariantCulture) + " cm)";
             });
         }
 

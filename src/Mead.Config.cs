@@ -37,8 +37,8 @@ namespace Cylavia.MeadMakeover
         public RangePolicy LocalPolicy { get; private set; }
         public int Version { get; private set; }
 
-        public readonly ConfigEntry<int>[] CustomMin = new ConfigEntry<int>[14];
-        public readonly ConfigEntry<int>[] CustomMax = new ConfigEntry<int>[14];
+        public readonly ConfigEntry<int>[] CustomMin = new ConfigEntry<int>[RangePolicy.Slots];
+        public readonly ConfigEntry<int>[] CustomMax = new ConfigEntry<int>[RangePolicy.Slots];
         public readonly Dictionary<BodySlot, ConfigEntry<bool>> SliderOn = new Dictionary<BodySlot, ConfigEntry<bool>>();
 
         public MeadConfig(ConfigFile c)
@@ -51,7 +51,7 @@ namespace Cylavia.MeadMakeover
                 "Offer the tattoo selector (None + patterns) and draw tattoos on players. Test patterns only for now.");
             EnableShape = c.Bind("Exposure", "EnableShape", true,
                 "Offer Breast size / Butt size (localized mesh shaping) and draw them on players.");
-            UnknownArmorCapCm = c.Bind("Shape", "UnknownArmorCapCm", 1f, new ConfigDescription(
+            UnknownArmorCapCm = c.Bind("Shape", "UnknownArmorCapCm", ArmorShapeCaps.UnknownCm, new ConfigDescription(
                 "Largest breast/butt protrusion (cm) under a worn item that has no measured limit (modded armor). Vanilla armor uses its measured table.",
                 new AcceptableValueRange<float>(0f, 20f)));
             BreastDy = c.Bind("ShapeMask", "BreastHeightOffset", 0f, new ConfigDescription(
@@ -65,7 +65,7 @@ namespace Cylavia.MeadMakeover
                 new AcceptableValueRange<float>(0.6f, 1.6f)));
             ShapeStyleSetting = c.Bind("Shape", "Style", ShapeStyle.Simple,
                 "Which Breast / Butt deformation to draw. Simple = the original mesh and the original radial inflation with the corrected per-model masks (A/B hybrid). Refined = local subdivision with a rounded bell. Must be the same on every client of a server. The lab can switch it live.");
-            ShapeSubdivision = c.Bind("Shape", "Subdivision", 3, new ConfigDescription(
+            ShapeSubdivision = c.Bind("Shape", "Subdivision", ShapeRefine.DefaultLevels, new ConfigDescription(
                 "How finely the body mesh is subdivided around the chest and pelvis so the shapes can be round (0 = off, 3 = default, about 2000-4000 extra vertices for a shaped player).",
                 new AcceptableValueRange<int>(0, 3)));
             RangePolicyMode = c.Bind("Range Policy", "RangePolicy", RangeMode.Recommended, new ConfigDescription(
@@ -78,7 +78,7 @@ namespace Cylavia.MeadMakeover
 
             // Config entries are bound per slot, for all 14 slots; the Custom range arrays and
             // RangePolicy slot helpers must cover the same count.
-            for (int slot = 0; slot < 14; slot++)
+            for (int slot = 0; slot < RangePolicy.Slots; slot++)
             {
                 string name = RangePolicy.SlotName(slot);
                 int hardMin = RangePolicy.HardMin(slot);
@@ -168,7 +168,7 @@ namespace Cylavia.MeadMakeover
                 PolicySync.Refresh();
             };
             RangePolicyMode.SettingChanged += policyChanged;
-            for (int slot = 0; slot < 14; slot++)
+            for (int slot = 0; slot < RangePolicy.Slots; slot++)
             {
                 CustomMin[slot].SettingChanged += policyChanged;
                 CustomMax[slot].SettingChanged += policyChanged;
@@ -209,9 +209,9 @@ namespace Cylavia.MeadMakeover
                 // Custom copies the 14 config values into new arrays and passes a logger, so the
                 // policy builder can report values it had to adjust.
                 case RangeMode.Custom:
-                    int[] min = new int[14];
-                    int[] max = new int[14];
-                    for (int slot = 0; slot < 14; slot++)
+                    int[] min = new int[RangePolicy.Slots];
+                    int[] max = new int[RangePolicy.Slots];
+                    for (int slot = 0; slot < RangePolicy.Slots; slot++)
                     {
                         min[slot] = CustomMin[slot].Value;
                         max[slot] = CustomMax[slot].Value;

@@ -353,7 +353,7 @@ namespace Cylavia.MeadMakeover
                 if (GUILayout.Button("Open service panel")) { var denyReason = ServiceFlow.TryOpen(ServiceScope.All, "lab"); Status(denyReason == null ? "service panel opened" : "denied: " + denyReason); }
                 GUILayout.EndHorizontal();
                 GUILayout.Label("RANGES: " + (BodyLimits.Diagnostic ? "DIAGNOSTIC (Height " + BodyLimits.Defs[0].MinPercent + ".." + BodyLimits.Defs[0].MaxPercent
-                    + ", torso up to +-" + BodyLimits.Defs[1].MaxPercent + ", breast/butt " + ShapeLimits.BreastMin + ".." + ShapeLimits.BreastMax + " = " + (ShapeLimits.BreastMax * 0.5f).ToString("0") + " cm)" : "production"));
+                    + ", torso up to +-" + BodyLimits.Defs[1].MaxPercent + ", breast/butt " + ShapeLimits.BreastMin + ".." + ShapeLimits.BreastMax + " = " + (ShapeLimits.BreastMax * ShapeLimits.CmPerUnit).ToString("0") + " cm)" : "production"));
                 GUILayout.BeginHorizontal();
                 if (GUILayout.Button("All PRODUCTION max (+)")) SetAll(1, false);
                 if (GUILayout.Button("All PRODUCTION max (-)")) SetAll(-1, false);
@@ -369,8 +369,8 @@ namespace Cylavia.MeadMakeover
                 }
                 GUILayout.EndHorizontal();
                 GUILayout.BeginHorizontal();
-                if (GUILayout.Button("Shape +prod")) SetShape(new ShapeChoice(10, 10));
-                if (GUILayout.Button("Shape -prod")) SetShape(new ShapeChoice(-10, -10));
+                if (GUILayout.Button("Shape +prod")) SetShape(new ShapeChoice(ShapeLimits.ProdBreastMax, ShapeLimits.ProdButtMax));
+                if (GUILayout.Button("Shape -prod")) SetShape(new ShapeChoice(ShapeLimits.ProdBreastMin, ShapeLimits.ProdButtMin));
                 if (GUILayout.Button("Shape none")) SetShape(ShapeChoice.None);
                 GUILayout.EndHorizontal();
                 GUILayout.BeginHorizontal();
@@ -460,8 +460,8 @@ namespace Cylavia.MeadMakeover
             var p = Player.m_localPlayer;
             if (p == null) return;
             var cfg = MeadMakeoverPlugin.Cfg;
-            var phys = new int[12];
-            for (int i = 0; i < 12; i++)
+            var phys = new int[BodyLimits.SlotCount];
+            for (int i = 0; i < BodyLimits.SlotCount; i++)
             {
                 var slot = (BodySlot)i;
                 // Production mode intersects the production range with the exposure's effective
