@@ -290,9 +290,9 @@ namespace Cylavia.MeadMakeover
         public static System.Collections.Generic.List<Violation> Violations(string customDataKey, string value)
         {
             var list = new System.Collections.Generic.List<Violation>();
-            // Values longer than 64 characters or without the "v1:" prefix report no violations,
+            // Values longer than BodyCodec.MaxLength or without the "v1:" prefix report no violations,
             // so such a value is never treated as out of range here.
-            if (string.IsNullOrEmpty(value) || !value.StartsWith("v1:", StringComparison.Ordinal) || value.Length > 64) return list;
+            if (string.IsNullOrEmpty(value) || !value.StartsWith("v1:", StringComparison.Ordinal) || value.Length > BodyCodec.MaxLength) return list;
             int next;
             string[] parts = value.Substring("v1:".Length).Split(',');
             // Body values cover slots 0..11 and shape values the two slots from BreastIndex on;
