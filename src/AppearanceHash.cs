@@ -1,6 +1,3 @@
-using HarmonyLib;
-using UnityEngine;
-
 namespace Cylavia.MeadMakeover
 {
     internal static class AppearanceHash

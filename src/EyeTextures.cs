@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Cylavia.MeadMakeover

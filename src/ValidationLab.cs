@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Cylavia.MeadMakeover
