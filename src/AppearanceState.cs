@@ -272,8 +272,8 @@ namespace Cylavia.MeadMakeover
                 else if (kv.Key == "cylavia.shape.v1")
                 {
                     ShapeChoice unused;
-                    var stt = ShapeCodec.TryParse(kv.Value, out unused);
-                    if (stt == CodecStatus.Malformed || stt == CodecStatus.OutOfRange)
+                    var st = ShapeCodec.TryParse(kv.Value, out unused);
+                    if (st == CodecStatus.Malformed || st == CodecStatus.OutOfRange)
                         findings.Add(new AppearanceFinding("A.ShapeInvalid", Clip(kv.Value)));
                 }
             }

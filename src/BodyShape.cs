@@ -131,7 +131,7 @@ namespace Cylavia.MeadMakeover
             string key = model.ToString(CultureInfo.InvariantCulture) + "|"
                 + breast.ToString("0.###", CultureInfo.InvariantCulture) + "|"
                 + butt.ToString("0.###", CultureInfo.InvariantCulture) + "|"
-                + MeadMakeoverPlugin.Cfg.Version.ToString();
+                + MeadMakeoverPlugin.Cfg.Version;
             // Skip all work when the same key is already bound and still shown. If the game
             // swapped the shown mesh, the reference check fails and the shape is bound again.
             if (d.ShapeKeyInUse == key && object.ReferenceEquals(shared, d.ShapeMeshInUse)) return;

@@ -13,7 +13,7 @@ namespace Cylavia.MeadMakeover
         {
             // Exactly SlotCount values are required, so every instance can be indexed by any slot.
             if (percents == null || percents.Length != BodyLimits.SlotCount)
-                throw new ArgumentException("exactly " + BodyLimits.SlotCount.ToString() + " values are required");
+                throw new ArgumentException("exactly " + BodyLimits.SlotCount + " values are required");
             // Cloned so a caller cannot alter the values after construction, which keeps Equals
             // and GetHashCode stable.
             _p = (int[])percents.Clone();

@@ -103,7 +103,7 @@ namespace Cylavia.MeadMakeover
             if (mat.HasProperty(SkinColor)) skin = mat.GetColor(SkinColor);
             // Quantise the skin tint (~32 levels) into the bake key so near-identical tints
             // share one bake.
-            string key = model + "|" + (eyes.HasValue ? eyes.Value.Hex() : "-") + "|" + tattoo.ToString() + "|" + Q(skin.r) + "." + Q(skin.g) + "." + Q(skin.b)
+            string key = model + "|" + (eyes.HasValue ? eyes.Value.Hex() : "-") + "|" + tattoo + "|" + Q(skin.r) + "." + Q(skin.g) + "." + Q(skin.b)
                 + "|" + MeadMakeoverPlugin.Cfg.Version;
 
             // Bake (or reuse) before touching the player's current slot; Trim evicts unused
@@ -208,7 +208,7 @@ namespace Cylavia.MeadMakeover
 
                 // Mipmaps on and linear off, so the copy samples like an sRGB body texture.
                 Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, true, false);
-                tex.name = "MeadMakeover_Skin_" + model + "_" + (color.HasValue ? color.Value.Hex() : "noeyes") + "_t" + tattoo.ToString();
+                tex.name = "MeadMakeover_Skin_" + model + "_" + (color.HasValue ? color.Value.Hex() : "noeyes") + "_t" + tattoo;
                 tex.filterMode = src.filterMode;
                 tex.wrapMode = src.wrapMode;
                 tex.anisoLevel = src.anisoLevel;

@@ -94,7 +94,7 @@ namespace Cylavia.MeadMakeover
             _entryGo.AddComponent<GraphicRaycaster>();
             var holder = new GameObject("Holder", typeof(RectTransform));
             holder.transform.SetParent(_entryGo.transform, false);
-            var hrt = ((RectTransform)holder.transform);
+            var hrt = (RectTransform)holder.transform;
             hrt.anchorMin = hrt.anchorMax = hrt.pivot = new Vector2(1f, 0f);
             hrt.anchoredPosition = new Vector2(-40f, 230f);
             hrt.sizeDelta = new Vector2(300f, 56f);

@@ -155,7 +155,7 @@ namespace Cylavia.MeadMakeover
             if (Front ? z < 0f : z > 0f) return false;
             // Taking |x| mirrors the ellipse onto both sides, so one centre describes the left and
             // right halves.
-            float a = (System.Math.Abs(x) - CentreX) / (RadiusX * margin);
+            float a = (Math.Abs(x) - CentreX) / (RadiusX * margin);
             float dy = y - CentreY;
             // Above the centre the up radius applies, below it the down radius, giving a
             // half-ellipse of two halves.
