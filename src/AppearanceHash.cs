@@ -27,9 +27,9 @@ namespace Cylavia.MeadMakeover
         /// These keys are worked out once at type load; changing a string changes the key, and
         /// earlier data stored under the old one is no longer found.
         /// </summary>
-        public static readonly int Body = Of("cylavia.body");
-        public static readonly int Eyes = Of("cylavia.eyes");
-        public static readonly int Tattoo = Of("cylavia.tattoo");
-        public static readonly int Shape = Of("cylavia.shape");
+        public static readonly int Body = Of(AppearanceKeys.BodyZdoField);
+        public static readonly int Eyes = Of(AppearanceKeys.EyesZdoField);
+        public static readonly int Tattoo = Of(AppearanceKeys.TattooZdoField);
+        public static readonly int Shape = Of(AppearanceKeys.ShapeZdoField);
     }
 }

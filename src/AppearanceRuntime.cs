@@ -76,10 +76,10 @@ namespace Cylavia.MeadMakeover
             if (zdo == null) return;
 
             string customBody, customEyes, customTattoo, customShape;
-            local.m_customData.TryGetValue("cylavia.body.v1", out customBody);
-            local.m_customData.TryGetValue("cylavia.eyes.v1", out customEyes);
-            local.m_customData.TryGetValue("cylavia.tattoo.v1", out customTattoo);
-            local.m_customData.TryGetValue("cylavia.shape.v1", out customShape);
+            local.m_customData.TryGetValue(AppearanceKeys.BodyCustomDataKey, out customBody);
+            local.m_customData.TryGetValue(AppearanceKeys.EyesCustomDataKey, out customEyes);
+            local.m_customData.TryGetValue(AppearanceKeys.TattooCustomDataKey, out customTattoo);
+            local.m_customData.TryGetValue(AppearanceKeys.ShapeCustomDataKey, out customShape);
             string zBody = zdo.GetString(AppearanceHash.Body, "");
             string zEyes = zdo.GetString(AppearanceHash.Eyes, "");
             string zTattoo = zdo.GetString(AppearanceHash.Tattoo, "");
@@ -207,10 +207,10 @@ namespace Cylavia.MeadMakeover
             }
             else if (localLike)
             {
-                p.m_customData.TryGetValue("cylavia.body.v1", out body);
-                p.m_customData.TryGetValue("cylavia.eyes.v1", out eyes);
-                p.m_customData.TryGetValue("cylavia.tattoo.v1", out tattoo);
-                p.m_customData.TryGetValue("cylavia.shape.v1", out shape);
+                p.m_customData.TryGetValue(AppearanceKeys.BodyCustomDataKey, out body);
+                p.m_customData.TryGetValue(AppearanceKeys.EyesCustomDataKey, out eyes);
+                p.m_customData.TryGetValue(AppearanceKeys.TattooCustomDataKey, out tattoo);
+                p.m_customData.TryGetValue(AppearanceKeys.ShapeCustomDataKey, out shape);
             }
             else
             {

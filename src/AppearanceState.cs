@@ -92,8 +92,8 @@ namespace Cylavia.MeadMakeover
             // With no custom data the character reads as fully neutral.
             if (customData == null) return AppearanceState.Neutral;
             string rb, re;
-            customData.TryGetValue("cylavia.body.v1", out rb);
-            customData.TryGetValue("cylavia.eyes.v1", out re);
+            customData.TryGetValue(AppearanceKeys.BodyCustomDataKey, out rb);
+            customData.TryGetValue(AppearanceKeys.EyesCustomDataKey, out re);
             return FromStrings(rb, re, exposure, eyesEnabled);
         }
 
@@ -112,9 +112,9 @@ namespace Cylavia.MeadMakeover
         {
             if (customData == null) return AppearanceState.Neutral;
             string rb, re, rt;
-            customData.TryGetValue("cylavia.body.v1", out rb);
-            customData.TryGetValue("cylavia.eyes.v1", out re);
-            customData.TryGetValue("cylavia.tattoo.v1", out rt);
+            customData.TryGetValue(AppearanceKeys.BodyCustomDataKey, out rb);
+            customData.TryGetValue(AppearanceKeys.EyesCustomDataKey, out re);
+            customData.TryGetValue(AppearanceKeys.TattooCustomDataKey, out rt);
             return FromStrings(rb, re, rt, exposure, eyesEnabled, tattooEnabled);
         }
 
@@ -142,7 +142,7 @@ namespace Cylavia.MeadMakeover
             // enabled, so an existing value stays untouched otherwise.
             Write(customData, s, exposure, eyesEnabled);
             if (tattooEnabled)
-                Put(customData, "cylavia.tattoo.v1", TattooString(s, true));
+                Put(customData, AppearanceKeys.TattooCustomDataKey, TattooString(s, true));
         }
 
         public static AppearanceState Read(IDictionary<string, string> customData,
@@ -150,10 +150,10 @@ namespace Cylavia.MeadMakeover
         {
             if (customData == null) return AppearanceState.Neutral;
             string rb, re, rt, rsh;
-            customData.TryGetValue("cylavia.body.v1", out rb);
-            customData.TryGetValue("cylavia.eyes.v1", out re);
-            customData.TryGetValue("cylavia.tattoo.v1", out rt);
-            customData.TryGetValue("cylavia.shape.v1", out rsh);
+            customData.TryGetValue(AppearanceKeys.BodyCustomDataKey, out rb);
+            customData.TryGetValue(AppearanceKeys.EyesCustomDataKey, out re);
+            customData.TryGetValue(AppearanceKeys.TattooCustomDataKey, out rt);
+            customData.TryGetValue(AppearanceKeys.ShapeCustomDataKey, out rsh);
             return FromStrings(rb, re, rt, rsh, exposure, eyesEnabled, tattooEnabled, shapeEnabled);
         }
 
@@ -181,7 +181,7 @@ namespace Cylavia.MeadMakeover
             Write(customData, s, exposure, eyesEnabled, tattooEnabled);
             // With shapes disabled the stored shape key is left as it was.
             if (shapeEnabled)
-                Put(customData, "cylavia.shape.v1", ShapeString(s, true));
+                Put(customData, AppearanceKeys.ShapeCustomDataKey, ShapeString(s, true));
         }
 
         /// <summary>The exact body channel value for a contained state (no filtering).</summary>
@@ -208,8 +208,8 @@ namespace Cylavia.MeadMakeover
             // Only the body and eyes overload checks for null; the wider overloads pass through
             // here first and inherit the check.
             if (customData == null) throw new ArgumentNullException("customData");
-            Put(customData, "cylavia.body.v1", BodyString(s, exposure));
-            Put(customData, "cylavia.eyes.v1", EyesString(s, eyesEnabled));
+            Put(customData, AppearanceKeys.BodyCustomDataKey, BodyString(s, exposure));
+            Put(customData, AppearanceKeys.EyesCustomDataKey, EyesString(s, eyesEnabled));
         }
 
         private static void Put(IDictionary<string, string> d, string key, string value)
@@ -245,7 +245,7 @@ namespace Cylavia.MeadMakeover
             foreach (var kv in customData)
             {
                 // Keys are compared exactly, so any other key is skipped without a finding.
-                if (kv.Key == "cylavia.body.v1")
+                if (kv.Key == AppearanceKeys.BodyCustomDataKey)
                 {
                     var parsed = BodyCodec.ParseStrict(kv.Value);
                     if (parsed.Status == CodecStatus.Malformed)
@@ -253,14 +253,14 @@ namespace Cylavia.MeadMakeover
                     else if (parsed.Status == CodecStatus.OutOfRange)
                         findings.Add(new AppearanceFinding("A.BodyOutOfRange", Clip(kv.Value)));
                 }
-                else if (kv.Key == "cylavia.eyes.v1")
+                else if (kv.Key == AppearanceKeys.EyesCustomDataKey)
                 {
                     EyeColor unused;
                     // For eyes only Malformed is reported.
                     if (EyeCodec.TryParse(kv.Value, out unused) == CodecStatus.Malformed)
                         findings.Add(new AppearanceFinding("A.EyesMalformed", Clip(kv.Value)));
                 }
-                else if (kv.Key == "cylavia.tattoo.v1")
+                else if (kv.Key == AppearanceKeys.TattooCustomDataKey)
                 {
                     TattooChoice unused;
                     var st = TattooCodec.TryParse(kv.Value, out unused);
@@ -269,7 +269,7 @@ namespace Cylavia.MeadMakeover
                     if (st == CodecStatus.Malformed || st == CodecStatus.OutOfRange)
                         findings.Add(new AppearanceFinding("A.TattooInvalid", Clip(kv.Value)));
                 }
-                else if (kv.Key == "cylavia.shape.v1")
+                else if (kv.Key == AppearanceKeys.ShapeCustomDataKey)
                 {
                     ShapeChoice unused;
                     var st = ShapeCodec.TryParse(kv.Value, out unused);

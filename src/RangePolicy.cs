@@ -275,8 +275,8 @@ namespace Cylavia.MeadMakeover
             // Under the recommended ranges no pattern is returned, so freshness is checked only
             // when the server's policy differs from the default.
             if (p.IsRecommendedRanges) return null;
-            if (customDataKey == "cylavia.body.v1") return p.BodyFreshnessPattern();
-            if (customDataKey == "cylavia.shape.v1") return p.ShapeFreshnessPattern();
+            if (customDataKey == AppearanceKeys.BodyCustomDataKey) return p.BodyFreshnessPattern();
+            if (customDataKey == AppearanceKeys.ShapeCustomDataKey) return p.ShapeFreshnessPattern();
             return null;
         }
 
@@ -297,8 +297,8 @@ namespace Cylavia.MeadMakeover
             string[] parts = value.Substring("v1:".Length).Split(',');
             // Body values cover slots 0..11 and shape values the two slots from BreastIndex on;
             // next maps each part to its policy slot.
-            if (customDataKey == "cylavia.body.v1") { if (parts.Length != BreastIndex) return list; next = 0; }
-            else if (customDataKey == "cylavia.shape.v1") { if (parts.Length != 2) return list; next = BreastIndex; }
+            if (customDataKey == AppearanceKeys.BodyCustomDataKey) { if (parts.Length != BreastIndex) return list; next = 0; }
+            else if (customDataKey == AppearanceKeys.ShapeCustomDataKey) { if (parts.Length != 2) return list; next = BreastIndex; }
             else return list;
             RangePolicy p = Active;
             for (int i = 0; i < parts.Length; i++)

@@ -223,7 +223,7 @@ namespace Cylavia.MeadMakeover
             _nextGap = Time.unscaledTime + 0.2f;
             _gapL = Gap(_lf);
             _gapR = Gap(_rf);
-            p.m_customData.TryGetValue("cylavia.body.v1", out var body);
+            p.m_customData.TryGetValue(AppearanceKeys.BodyCustomDataKey, out var body);
             // A missing key leaves body null and counts as neutral, the same as an empty string.
             bool neutralBody = string.IsNullOrEmpty(body) || BodyCodec.ParseForRender(body, BodyExposure.All()).IsNeutral;
             // The baseline is learned only while the stored body is neutral, grounded, still, not
