@@ -58,7 +58,7 @@ namespace Cylavia.MeadMakeover
         public static string FreshnessPattern()
         {
             // Uppercase only, matching Hex and the Hex() output; lowercase is malformed.
-            return @"\Av1:[0-9A-F]{6}\z";
+            return @"\A" + Prefix + @"[0-9A-F]{6}\z";
         }
 
         private static bool LooksLikeOtherVersion(string s)

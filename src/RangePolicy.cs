@@ -244,13 +244,13 @@ namespace Cylavia.MeadMakeover
         /// </summary>
         public string ShapeFreshnessPattern()
         {
-            return "\\Av1:" + BodyCodec.SignedRangePattern(_min[BreastIndex], _max[BreastIndex])
+            return "\\A" + ShapeCodec.Prefix + BodyCodec.SignedRangePattern(_min[BreastIndex], _max[BreastIndex])
                 + "," + BodyCodec.SignedRangePattern(_min[ButtIndex], _max[ButtIndex]) + "\\z";
         }
 
         public string BodyFreshnessPattern()
         {
-            StringBuilder sb = new StringBuilder("\\A").Append("v1:");
+            StringBuilder sb = new StringBuilder("\\A").Append(BodyCodec.Prefix);
             for (int i = 0; i < BreastIndex; i++)
             {
                 if (i > 0) sb.Append(',');
@@ -292,9 +292,9 @@ namespace Cylavia.MeadMakeover
             var list = new System.Collections.Generic.List<Violation>();
             // Values longer than BodyCodec.MaxLength or without the "v1:" prefix report no violations,
             // so such a value is never treated as out of range here.
-            if (string.IsNullOrEmpty(value) || !value.StartsWith("v1:", StringComparison.Ordinal) || value.Length > BodyCodec.MaxLength) return list;
+            if (string.IsNullOrEmpty(value) || !value.StartsWith(BodyCodec.Prefix, StringComparison.Ordinal) || value.Length > BodyCodec.MaxLength) return list;
             int next;
-            string[] parts = value.Substring("v1:".Length).Split(',');
+            string[] parts = value.Substring(BodyCodec.Prefix.Length).Split(',');
             // Body values cover slots 0..11 and shape values the two slots from BreastIndex on;
             // next maps each part to its policy slot.
             if (customDataKey == AppearanceKeys.BodyCustomDataKey) { if (parts.Length != BreastIndex) return list; next = 0; }

@@ -177,7 +177,7 @@ namespace Cylavia.MeadMakeover
             // Built from the catalog bounds, so with 6 patterns and 6 inks it is
             // \Av1:[0-6]:[0-5]\z; this only stays a single character class while both bounds are
             // single digits.
-            return @"\Av1:[0-" + TattooCatalog.MaxPatterns + @"]:[0-" + (TattooCatalog.Inks.Length - 1) + @"]\z";
+            return @"\A" + Prefix + "[0-" + TattooCatalog.MaxPatterns + @"]:[0-" + (TattooCatalog.Inks.Length - 1) + @"]\z";
         }
     }
 
